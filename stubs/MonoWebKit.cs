@@ -24,8 +24,7 @@ namespace Mono.WebKit
         public void Go(string url)
         {
             // The load is reported after the caller's command has returned, as an engine would.
-            var context = SynchronizationContext.Current ?? new SynchronizationContext();
-            context.Post(_ =>
+            SynchronizationContext.Current!.Post(_ =>
             {
                 LoadStarted?.Invoke(this, new LoadStartedEventArgs(url, ""));
                 _url = url;
