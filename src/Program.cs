@@ -661,11 +661,13 @@ namespace Nova.TridentHost
                 {
                     var dx = ToInt(msg.GetValueOrDefault("deltaX"));
                     var dy = ToInt(msg.GetValueOrDefault("deltaY"));
-                    const int WM_MOUSEWHEEL = 0x020A;
-                    // deltaY goes in the high word and deltaX in the low word; lParam stays zero.
-                    // One notch down is usually -120.
-                    var wp = (IntPtr)((dy << 16) | (dx & 0xFFFF));
+                    const int WM_MOUSEWHEEL = 0x020A, WM_MOUSEHWHEEL = 0x020E;
+                    // deltaY goes in the high word of WM_MOUSEWHEEL and a nonzero deltaX in that of
+                    // WM_MOUSEHWHEEL; the low word (key state) and lParam stay zero. One notch down
+                    // is usually -120.
+                    var wp = (IntPtr)(dy << 16);
                     Post(hwnd, WM_MOUSEWHEEL, wp, IntPtr.Zero);
+                    if (dx != 0) Post(hwnd, WM_MOUSEHWHEEL, (IntPtr)(dx << 16), IntPtr.Zero);
                     break;
                 }
 
@@ -677,7 +679,7 @@ namespace Nova.TridentHost
                     var vk = VkOf(key);
                     if (type == "down") Post(hwnd, WM_KEYDOWN, (IntPtr)vk, IntPtr.Zero);
                     else if (type == "up")  Post(hwnd, WM_KEYUP, (IntPtr)vk, IntPtr.Zero);
-                    if (key.Length == 1) Post(hwnd, WM_CHAR, (IntPtr)(int)key[0], IntPtr.Zero);
+                    if (type == "down" && key.Length == 1) Post(hwnd, WM_CHAR, (IntPtr)(int)key[0], IntPtr.Zero);
                     break;
                 }
 
@@ -710,6 +712,7 @@ namespace Nova.TridentHost
             if (o == null) return 0;
             if (o is int i) return i;
             if (o is long l) return (int)l;
+            if (o is double d) return (int)d;
             if (int.TryParse(o.ToString(), out var p)) return p;
             return 0;
         }
@@ -885,7 +888,8 @@ namespace Nova.TridentHost
         }
 
         /// <summary>
-        /// Objects, strings, booleans and numbers are recognised; any other value reads as null.
+        /// Objects, strings, booleans and numbers are recognised; null and arrays are read past and
+        /// read as null, as does any other value.
         /// </summary>
         private static object? ParseValue(string s, ref int i)
         {
@@ -897,6 +901,20 @@ namespace Nova.TridentHost
             if (c == '"') return ParseString(s, ref i);
             if (c == 't' || c == 'f') return ParseBool(s, ref i);
             if (c == '-' || (c >= '0' && c <= '9')) return ParseNumber(s, ref i);
+            if (c == 'n') { i += 4; return null; }
+            if (c == '[')
+            {
+                i++;
+                while (i < s.Length && s[i] != ']')
+                {
+                    var at = i;
+                    ParseValue(s, ref i);
+                    SkipSpace(s, ref i);
+                    if (i < s.Length && s[i] == ',') i++;
+                    else if (i == at) break;
+                }
+                i++;
+            }
             return null;
         }
 

@@ -146,6 +146,7 @@ namespace Nova.TridentHost.Tests
             var again = host.Call("{\"t\":\"create\",\"id\":3,\"viewId\":5.9}", "3");
             Assert.True(Ok(again));
             Assert.Equal(5, ViewId(again));
+            Assert.Equal(6, ViewId(host.Call("{\"tags\":[1,[\"]\"]],\"note\":null,\"t\":\"create\",\"id\":4,\"viewId\":6}", "4")));
         }
 
         [Fact]
@@ -246,6 +247,8 @@ namespace Nova.TridentHost.Tests
             host.Call("{\"t\":\"activate\",\"id\":3,\"viewId\":1}", "3");
             Assert.True(Ok(host.Call("{\"t\":\"input\",\"id\":4,\"viewId\":1,\"kind\":\"mouse\",\"type\":\"down\",\"x\":10,\"y\":20}", "4")));
             Assert.EndsWith(" 0x201 0x0 0x14000a", host.Error("PostMessage"));
+            host.Call("{\"t\":\"input\",\"id\":6,\"viewId\":1,\"kind\":\"mouse\",\"x\":1.5,\"y\":2.5}", "6");
+            Assert.EndsWith(" 0x200 0x0 0x20001", host.Error("PostMessage"));
             Assert.Equal("目标视图不可接收输入", Message(host.Call("{\"t\":\"input\",\"id\":5,\"viewId\":2,\"kind\":\"mouse\",\"type\":\"down\"}", "5")));
         }
 
@@ -260,11 +263,14 @@ namespace Nova.TridentHost.Tests
             host.Call("{\"t\":\"input\",\"id\":4,\"kind\":\"key\",\"key\":\"a\",\"type\":\"down\"}", "4");
             Assert.EndsWith(" 0x100 0x41 0x0", host.Error("PostMessage"));
             Assert.EndsWith(" 0x102 0x61 0x0", host.Error("PostMessage"));
+            host.Call("{\"t\":\"input\",\"id\":7,\"kind\":\"key\",\"key\":\"a\",\"type\":\"up\"}", "7");
+            Assert.EndsWith(" 0x101 0x41 0x0", host.Error("PostMessage"));
             host.Call("{\"t\":\"input\",\"id\":5,\"kind\":\"text\",\"text\":\"hi\"}", "5");
             Assert.EndsWith(" 0x102 0x68 0x0", host.Error("PostMessage"));
             Assert.EndsWith(" 0x102 0x69 0x0", host.Error("PostMessage"));
-            host.Call("{\"t\":\"input\",\"id\":6,\"kind\":\"wheel\",\"deltaY\":-120}", "6");
-            Assert.Contains(" 0x20a ", host.Error("PostMessage"));
+            host.Call("{\"t\":\"input\",\"id\":6,\"kind\":\"wheel\",\"deltaX\":8,\"deltaY\":-120}", "6");
+            Assert.EndsWith(" 0x20a 0xffffffffff880000 0x0", host.Error("PostMessage"));
+            Assert.EndsWith(" 0x20e 0x80000 0x0", host.Error("PostMessage"));
         }
     }
 }
