@@ -133,7 +133,7 @@ namespace Nova.TridentHost
                 var p = base.CreateParams;
                 // Layered plus transparent lets mouse clicks fall through to whatever is below.
                 // NOACTIVATE keeps the window from taking focus.
-                p.ExStyle |= unchecked((int)0x00000020); // WS_EX_TRANSPARENT（鼠标穿透）
+                p.ExStyle |= 0x00000020; // WS_EX_TRANSPARENT（鼠标穿透）
                 p.ExStyle |= 0x00080000; // WS_EX_LAYERED
                 p.ExStyle |= 0x08000000; // WS_EX_NOACTIVATE
                 return p;
@@ -152,8 +152,7 @@ namespace Nova.TridentHost
         {
             try
             {
-                // SWP_NOSIZE(1) | SWP_NOMOVE(2) | SWP_NOACTIVATE(16) = 19
-                SetWindowPos(Handle, HWND_BOTTOM, 0, 0, 0, 0, 19);
+                SetWindowPos(Handle, HWND_BOTTOM, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE);
             }
             catch
             {
