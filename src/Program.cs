@@ -476,7 +476,7 @@ namespace Nova.TridentHost
 
                 using (var bmp = new Bitmap(w, h))
                 {
-                    view.Browser.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, w, h));
+                    view.Browser.DrawToBitmap(bmp, new Rectangle(0, 0, w, h));
                     int outW, outH;
                     byte[]? bgra = BgraUtil.ExtractBgraTopDown(bmp, out outW, out outH);
                     if (bgra == null) return;
@@ -757,13 +757,13 @@ namespace Nova.TridentHost
             // 用 Graphics.DrawImage 把源图转成标准 32bpp BGRA
             using (var norm = new Bitmap(w, h, PixelFormat.Format32bppArgb))
             {
-                using (var g = System.Drawing.Graphics.FromImage(norm))
+                using (var g = Graphics.FromImage(norm))
                 {
                     g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
                     g.DrawImage(bmp, 0, 0, w, h);
                 }
 
-                var data = norm.LockBits(new System.Drawing.Rectangle(0, 0, w, h),
+                var data = norm.LockBits(new Rectangle(0, 0, w, h),
                     ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                 try
                 {
@@ -776,8 +776,7 @@ namespace Nova.TridentHost
                     // and 3,145,728 bytes for 768 rows.
                     for (int y = 0; y < h; y++)
                     {
-                        System.Runtime.InteropServices.Marshal.Copy(
-                            System.IntPtr.Add(sp, y * stride), buf, y * rowBytes, rowBytes);
+                        Marshal.Copy(IntPtr.Add(sp, y * stride), buf, y * rowBytes, rowBytes);
                     }
                     return buf;
                 }
