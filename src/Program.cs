@@ -477,8 +477,7 @@ namespace Nova.TridentHost
                 using (var bmp = new Bitmap(w, h))
                 {
                     view.Browser.DrawToBitmap(bmp, new Rectangle(0, 0, w, h));
-                    int outW, outH;
-                    byte[]? bgra = BgraUtil.ExtractBgraTopDown(bmp, out outW, out outH);
+                    byte[]? bgra = BgraUtil.ExtractBgraTopDown(bmp, out int outW, out int outH);
                     if (bgra == null) return;
                     var hash = Fnv1a.Hash(bgra);
                     // A frame is emitted only when the sampled hash differs from the last one for
@@ -664,8 +663,7 @@ namespace Nova.TridentHost
                     // deltaY goes in the high word of WM_MOUSEWHEEL and a nonzero deltaX in that of
                     // WM_MOUSEHWHEEL; the low word (key state) and lParam stay zero. One notch down
                     // is usually -120.
-                    var wp = (IntPtr)(dy << 16);
-                    Post(hwnd, WM_MOUSEWHEEL, wp, IntPtr.Zero);
+                    Post(hwnd, WM_MOUSEWHEEL, (IntPtr)(dy << 16), IntPtr.Zero);
                     if (dx != 0) Post(hwnd, WM_MOUSEHWHEEL, (IntPtr)(dx << 16), IntPtr.Zero);
                     break;
                 }
@@ -833,8 +831,7 @@ namespace Nova.TridentHost
         public static Dictionary<string, object?>? Parse(string s)
         {
             int i = 0;
-            var v = ParseValue(s, ref i);
-            return v as Dictionary<string, object?>;
+            return ParseValue(s, ref i) as Dictionary<string, object?>;
         }
 
         public static string Stringify(Dictionary<string, object?> obj)
@@ -929,8 +926,7 @@ namespace Nova.TridentHost
                 var key = ParseString(s, ref i);
                 SkipSpace(s, ref i);
                 if (i < s.Length && s[i] == ':') i++;
-                var val = ParseValue(s, ref i);
-                d[key] = val;
+                d[key] = ParseValue(s, ref i);
                 SkipSpace(s, ref i);
                 if (i < s.Length && s[i] == ',') { i++; continue; }
                 if (i < s.Length && s[i] == '}') { i++; break; }
